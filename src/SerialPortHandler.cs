@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 
@@ -52,33 +53,40 @@ namespace eLAB
 
         private void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            // ReadLine blocks until a full line arrives; each event consumes four lines and keeps
-            // only those starting with '$'.
-            string m = _port.ReadLine();
-            // The first character is $ -> is a message.
-            if (m.Length > 0 && m[0] == '$')
+            try
             {
-                _messages.Enqueue(m);
+                // ReadLine blocks until a full line arrives; each event consumes four lines and keeps
+                // only those starting with '$'.
+                string m = _port.ReadLine();
+                // The first character is $ -> is a message.
+                if (m.Length > 0 && m[0] == '$')
+                {
+                    _messages.Enqueue(m);
+                }
+
+                // Maybe for one iteration it reads only the last part of the message -> read again.
+
+                m = _port.ReadLine();
+                if (m.Length > 0 && m[0] == '$')
+                {
+                    _messages.Enqueue(m);
+                }
+
+                m = _port.ReadLine();
+                if (m.Length > 0 && m[0] == '$')
+                {
+                    _messages.Enqueue(m);
+                }
+
+                m = _port.ReadLine();
+                if (m.Length > 0 && m[0] == '$')
+                {
+                    _messages.Enqueue(m);
+                }
             }
-
-            // Maybe for one iteration it reads only the last part of the message -> read again.
-
-            m = _port.ReadLine();
-            if (m.Length > 0 && m[0] == '$')
+            catch (InvalidOperationException)
             {
-                _messages.Enqueue(m);
-            }
-
-            m = _port.ReadLine();
-            if (m.Length > 0 && m[0] == '$')
-            {
-                _messages.Enqueue(m);
-            }
-
-            m = _port.ReadLine();
-            if (m.Length > 0 && m[0] == '$')
-            {
-                _messages.Enqueue(m);
+                // Close closed the port under a waiting ReadLine: end quietly.
             }
         }
 
