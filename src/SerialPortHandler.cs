@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections;
 using System.IO.Ports;
 
 namespace eLAB
@@ -10,7 +10,7 @@ namespace eLAB
 
         public int MessageCount { get { return _messages.Count; } }
 
-        private Queue<string> _messages = new Queue<string>();
+        private Queue _messages = Queue.Synchronized(new Queue());
 
         /// <summary>
         /// Default constructor.
@@ -25,6 +25,7 @@ namespace eLAB
         /// </summary>
         public void Open(string com, int baud)
         {
+            Close();
             // Drop messages left over from an earlier connection.
             _messages.Clear();
 
@@ -53,11 +54,12 @@ namespace eLAB
 
         private void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
+            SerialPort port = (SerialPort)sender;
             try
             {
                 // ReadLine blocks until a full line arrives; each event consumes four lines and keeps
                 // only those starting with '$'.
-                string m = _port.ReadLine();
+                string m = port.ReadLine();
                 // The first character is $ -> is a message.
                 if (m.Length > 0 && m[0] == '$')
                 {
@@ -66,19 +68,19 @@ namespace eLAB
 
                 // Maybe for one iteration it reads only the last part of the message -> read again.
 
-                m = _port.ReadLine();
+                m = port.ReadLine();
                 if (m.Length > 0 && m[0] == '$')
                 {
                     _messages.Enqueue(m);
                 }
 
-                m = _port.ReadLine();
+                m = port.ReadLine();
                 if (m.Length > 0 && m[0] == '$')
                 {
                     _messages.Enqueue(m);
                 }
 
-                m = _port.ReadLine();
+                m = port.ReadLine();
                 if (m.Length > 0 && m[0] == '$')
                 {
                     _messages.Enqueue(m);
@@ -94,7 +96,7 @@ namespace eLAB
         {
             // Throws InvalidOperationException when the queue is empty, so check MessageCount
             // first.
-            return _messages.Dequeue();
+            return (string)_messages.Dequeue();
         }
 
         public void SendMessage(string message)
